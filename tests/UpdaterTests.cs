@@ -7,6 +7,9 @@ using Xunit;
 
 public class UpdaterTests : IDisposable
 {
+    // The restart program shipped in the test archives: it leaves a marker in its working folder.
+    private const string RestartScript = "#!/bin/sh\necho ok > marker\n";
+
     private readonly string root = Directory.CreateTempSubdirectory("updater-tests-").FullName;
 
     public void Dispose()
@@ -18,7 +21,7 @@ public class UpdaterTests : IDisposable
     public void AppliesUpdateAndStartsRestartProgram()
     {
         var target = Write("app/old.txt", "v1", "app/sub/keep.txt", "keep", "app/Logs/log.txt", "log");
-        var zip = Zip("old.txt", "v2", "new/added.txt", "added", "restart.sh", "#!/bin/sh\necho ok > marker\n");
+        var zip = Zip("old.txt", "v2", "new/added.txt", "added", "restart.sh", RestartScript);
         using var launcher = Process.Start("sleep", "2");
 
         var (code, error) = Run("--pid", launcher.Id.ToString(), "--zip", zip, "--target", target, "--restart", Path.Combine(target, "restart.sh"));
@@ -44,7 +47,7 @@ public class UpdaterTests : IDisposable
     public void RollsBackWhenAnEntryEscapesTheTarget()
     {
         var target = Write("app/old.txt", "v1");
-        var zip = Zip("old.txt", "v2", "restart.sh", "#!/bin/sh\necho ok > marker\n", "../escape.txt", "x");
+        var zip = Zip("old.txt", "v2", "restart.sh", RestartScript, "../escape.txt", "x");
 
         var (code, error) = Run("--pid", int.MaxValue.ToString(), "--zip", zip, "--target", target, "--restart", Path.Combine(target, "restart.sh"));
 
